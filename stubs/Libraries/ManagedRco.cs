@@ -64,7 +64,7 @@ namespace SmartGrocer.Pos.Ibm {
 			if (_reader != null)
 				_reader.Dispose();
 			_fields = null;
-			_reader = File.OpenText(ConfigurationManager.AppSettings["RcoItemFile"]);
+			_reader = new StreamReader(new FileStream(ConfigurationManager.AppSettings["RcoItemFile"], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
 		}
 
 		public static void BeginReadAllItemRecords46Byte()
