@@ -50,6 +50,7 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 	public Session(TcpClient client, string postgresHost)
 	{
 		_client = client;
+		_client.NoDelay = true;
 		_stream = client.GetStream();
 		_postgresHost = postgresHost;
 	}
@@ -314,7 +315,7 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 				if (reader.RecordsAffected >= 0)
 					Done(w, statementDone, DoneMore | DoneCount, 0, reader.RecordsAffected);
 			});
-		} catch (Exception e) when (e is NpgsqlException || e is InvalidOperationException || e is NotSupportedException || e is InvalidCastException) {
+		} catch (Exception e) {
 			results = Tokens(w => { Error(w, 50000, e is PostgresException p ? p.MessageText : e.Message); Done(w, statementDone, DoneMore | DoneError, 0, 0); });
 		}
 		return Tokens(w => {
