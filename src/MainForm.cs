@@ -692,7 +692,7 @@ INSERT INTO [dbo].[IbmSaItem]
 					break;
 				case 5:
 					// SaleQuantity 3, DealPrice 1.00, SalePrice 0.89 gives "3" + "001.00" +
-					// "000.89" = "3001.00000.89", which becomes "300100000089" before ExpandUpc. A
+					// "000.89" = "3001.00000.89", which becomes "30010000089" before ExpandUpc. A
 					// SaleQuantity of 0 contributes nothing, because "##" prints no digits for
 					// zero.
 					linkedPriceKey = string.Format("{0:##}{1:000.00}{2:000.00}", row["SaleQuantity"], row["DealPrice"], row["SalePrice"]);
