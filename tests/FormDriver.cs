@@ -44,14 +44,28 @@ namespace UpdateFromPosIbmSa.Tests {
 
 		public static void Execute(string sql, object parameters = null)
 		{
-			using (SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["OnlineDb"].ConnectionString))
+			using (SqlConnection cn = Connect())
 				cn.Execute(sql, parameters);
 		}
 
-		public static List<T> Query<T>(string sql, object parameters = null)
+		public static List<T> Query<T>(string sql)
 		{
-			using (SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["OnlineDb"].ConnectionString))
-				return cn.Query<T>(sql, parameters).ToList();
+			using (SqlConnection cn = Connect())
+				return cn.Query<T>(sql).ToList();
+		}
+
+		/// <summary>
+		/// Each row of the query as its values joined with '|'.
+		/// </summary>
+		public static List<string> Rows(string sql)
+		{
+			using (SqlConnection cn = Connect())
+				return cn.Query(sql).Cast<IDictionary<string, object>>().Select(r => string.Join("|", r.Values)).ToList();
+		}
+
+		private static SqlConnection Connect()
+		{
+			return new SqlConnection(ConfigurationManager.ConnectionStrings["OnlineDb"].ConnectionString);
 		}
 
 		/// <summary>
