@@ -43,6 +43,7 @@ namespace UpdateFromPosIbmSa.Tests {
 		{
 			string seed = DefaultItem + DefaultSupplier + @"INSERT INTO Product (Upc, ProductType, DepartmentId) VALUES ('0000000000201', '0', 5), ('0000000000202', '0', 5);
 				INSERT INTO ProductPrice (PriceType, StoreId, Upc, Price) VALUES ('N', 1, '0000000000201', 5), ('N', 1, '0000000000202', 5);
+				INSERT INTO ProductStore (StoreId, Upc, CouponUpc, DepositUpc) VALUES (1, '0000000000201', '0000000000009', '0000000000008');
 				INSERT INTO ProductBatchHeader VALUES (1, @from, @to);
 				INSERT INTO ProductBatchDetail VALUES (1, '0000000000201');";
 			using (FormDriver driver = ImportThenProcess(seed, new { from = DateTime.Today.AddDays(-1), to = DateTime.Today.AddDays(1) },
@@ -53,6 +54,7 @@ namespace UpdateFromPosIbmSa.Tests {
 					FormDriver.Rows("SELECT FieldName, OldValue, NewValue FROM ProductAudit WHERE Upc = '0000000000201' AND Category = 'Product' AND Source = 'MainForm' AND AuditType = 'Update' ORDER BY FieldName"));
 				Assert.Equal(new[] { "C|0000000000201|2.49", "C|0000000000202|2.49", "N|0000000000201|5.00", "N|0000000000202|2.49" },
 					FormDriver.Rows("SELECT PriceType, Upc, Price FROM ProductPrice WHERE Upc <> '0000999999999' ORDER BY PriceType, Upc"));
+				Assert.Equal(new[] { "|" }, FormDriver.Rows("SELECT CouponUpc, DepositUpc FROM ProductStore WHERE Upc = '0000000000201'"));
 				Assert.Contains(driver.Messages, m => m.EndsWith("INFO: Existing Product Updates: 2"));
 			}
 		}
