@@ -66,7 +66,8 @@ namespace UpdateFromPosIbmSa.Tests {
 				VALUES ('C', 1, '0030010000089', 7.77, 'C', 4), ('N', 1, '0030010000089', 7.77, 'C', 4);";
 			using (FormDriver driver = ImportThenProcess(seed, null, "101|SOUP|5|0|0|1|0|1|0|0|0|0|0", "301|DERIVED|5|0|5|0.89|1.00|3|0|0|0|0|0",
 				"401|CPN|5|6|0|0.50|0|7|0|0|0|0|0", "402|BIG CPN|5|6|0|0.50|0|5|0|0|1|0|0", "501|LINK|5|0|0|1|0|1|0|0|0|555|0",
-				"502|DEPOSIT|5|0|0|1|0|1|0|0|0|0|101", "601|TOO BIG|5|0|0|1|0|1|0|0|0|9999999999|0"))
+				"502|DEPOSIT|5|0|0|1|0|1|0|0|0|0|101",
+				"103|BOTTLE|5|1|0|0.05|0|1|0|0|0|0|0", "104|BOTTLED|5|0|0|1|0|1|0|0|0|0|103", "601|TOO BIG|5|0|0|1|0|1|0|0|0|9999999999|0"))
 			{
 				Assert.Equal(new[] { "C|7.77|C|4", "N|7.77|C|4" }, FormDriver.Rows("SELECT PriceType, Price, PriceMethod, DealQty FROM ProductPrice WHERE Upc = '0000000000301' ORDER BY PriceType"));
 				Assert.Equal(new[] { "0000000000401|97", "0000000000402|5" }, FormDriver.Rows("SELECT Upc, DealQty FROM ProductPrice WHERE PriceType = 'C' AND Upc LIKE '00000000004%' ORDER BY Upc"));
@@ -82,6 +83,7 @@ namespace UpdateFromPosIbmSa.Tests {
 				driver.Click("processItemFileButton", DialogResult.OK);
 				Assert.Equal(tags, FormDriver.Rows(tagSql));
 				Assert.Contains(driver.Messages, m => m.EndsWith("INFO: Group FIX:VERIFY LINK 555 already exists"));
+				Assert.Empty(FormDriver.Rows("SELECT Upc, FieldName FROM ProductAudit WHERE AuditType = 'Update' AND OldValue = NewValue"));
 			}
 		}
 

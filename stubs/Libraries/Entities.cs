@@ -159,17 +159,17 @@ namespace SmartGrocer.Shared.Dal.EntityClasses {
 		}
 
 		/// <summary>
-		/// A fetched entity counts a field as changed only when its value differs.
+		/// A fetched entity counts a field as changed only while its value differs from the one read.
 		/// </summary>
 		protected internal void Set(object value, [CallerMemberName] string field = null)
 		{
-			object current = GetValue(field);
-			if (current != null && value != null && value.GetType() != current.GetType())
-				value = Convert.ChangeType(value, current.GetType(), CultureInfo.InvariantCulture);
-			if (!IsNew && Equals(current, value))
-				return;
+			object known = GetFetchedValue(field) ?? GetValue(field);
+			if (known != null && value != null && value.GetType() != known.GetType())
+				value = Convert.ChangeType(value, known.GetType(), CultureInfo.InvariantCulture);
 			_values[field] = value;
-			if (!ChangedFields.Contains(field))
+			if (!IsNew && Equals(GetFetchedValue(field), value))
+				ChangedFields.Remove(field);
+			else if (!ChangedFields.Contains(field))
 				ChangedFields.Add(field);
 		}
 
