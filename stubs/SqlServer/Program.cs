@@ -40,6 +40,8 @@ CREATE OR REPLACE AGGREGATE dbo.count(""any"") (SFUNC = int8inc_any, STYPE = big
 CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINALFUNC = int4, INITCOND = '0');";
 	static readonly HashSet<string> DatabasesWithBuiltins = new HashSet<string>();
 	static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
+	/// <summary>Column types sent as int, smallint, bigint, bit, decimal or datetime; the others as nvarchar.</summary>
+	static readonly Type[] FixedTypes = { typeof(short), typeof(int), typeof(long), typeof(bool), typeof(decimal), typeof(DateTime) };
 
 	readonly TcpClient _client;
 	readonly NetworkStream _stream;
@@ -64,7 +66,10 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 				switch (type) {
 					case PreLogin: Send(PreLoginReply()); break;
 					case Login: Send(LoginReply(message)); break;
-					case Batch: Send(Execute(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)), new List<NpgsqlParameter>(), false)); break;
+					case Batch:
+						int headers = BitConverter.ToInt32(message, 0);
+						Send(Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<NpgsqlParameter>(), false));
+						break;
 					case Rpc: Send(RpcReply(message)); break;
 					case Attention: Send(Tokens(w => Done(w, DoneToken, DoneAttention, 0, 0))); break;
 				}
@@ -263,36 +268,16 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 				r.ReadByte();
 				int length = r.ReadByte();
 				type = NpgsqlDbType.Timestamp;
-				if (length == 4)
-					return SqlEpoch.AddDays(r.ReadUInt16()).AddMinutes(r.ReadUInt16());
 				return length == 0 ? null : SqlEpoch.AddDays(r.ReadInt32()).AddTicks((long)Math.Round(r.ReadUInt32() * (TimeSpan.TicksPerSecond / 300.0)));
 			}
-			case 0x6D: {
-				r.ReadByte();
-				int length = r.ReadByte();
-				type = NpgsqlDbType.Double;
-				return length switch { 0 => null, 4 => (double)r.ReadSingle(), _ => r.ReadDouble() };
-			}
-			case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0x63: case 0x23: {
-				bool text = sqlType == 0x63 || sqlType == 0x23;
-				long size = text ? r.ReadInt32() : r.ReadUInt16();
-				r.ReadBytes(5);
+			case 0xE7: case 0xEF: case 0xA7: case 0xAF: {
+				r.ReadBytes(7);
 				type = NpgsqlDbType.Text;
-				byte[] bytes;
-				if (size == 0xFFFF && !text) {
-					if (r.ReadUInt64() == ulong.MaxValue)
-						return null;
-					MemoryStream chunks = new MemoryStream();
-					for (uint chunk = r.ReadUInt32(); chunk != 0; chunk = r.ReadUInt32())
-						chunks.Write(r.ReadBytes((int)chunk));
-					bytes = chunks.ToArray();
-				} else {
-					int length = text ? r.ReadInt32() : r.ReadUInt16();
-					if (length == -1 || (!text && length == 0xFFFF))
-						return null;
-					bytes = r.ReadBytes(length);
-				}
-				return sqlType == 0xE7 || sqlType == 0xEF || sqlType == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+				int length = r.ReadUInt16();
+				if (length == 0xFFFF)
+					return null;
+				byte[] bytes = r.ReadBytes(length);
+				return sqlType == 0xE7 || sqlType == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
 			}
 			default:
 				throw new NotSupportedException($"The stand-in does not read parameters of TDS type 0x{sqlType:X2}.");
@@ -348,8 +333,6 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 				w.Write(new byte[] { 0x6A, DecimalSize(precision), (byte)precision, (byte)(column.NumericScale ?? 10) });
 			} else if (type == typeof(DateTime)) {
 				w.Write(new byte[] { 0x6F, 8 });
-			} else if (type == typeof(double) || type == typeof(float)) {
-				w.Write(new byte[] { 0x6D, 8 });
 			} else {
 				w.Write((byte)0xE7);
 				w.Write((ushort)8000);
@@ -374,11 +357,8 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 
 	static void WriteValue(BinaryWriter w, NpgsqlDbColumn column, object value)
 	{
-		Type type = column.DataType;
-		bool text = !(type == typeof(short) || type == typeof(int) || type == typeof(long) || type == typeof(bool)
-			|| type == typeof(decimal) || type == typeof(DateTime) || type == typeof(double) || type == typeof(float));
 		if (value == null) {
-			if (text)
+			if (!FixedTypes.Contains(column.DataType))
 				w.Write((ushort)0xFFFF);
 			else
 				w.Write((byte)0);
@@ -405,8 +385,6 @@ CREATE OR REPLACE AGGREGATE dbo.count(*) (SFUNC = int8inc, STYPE = bigint, FINAL
 			w.Write((byte)8);
 			w.Write((t.Date - SqlEpoch).Days);
 			w.Write((uint)Math.Min(300 * 86400 - 1, Math.Round(t.TimeOfDay.Ticks / (TimeSpan.TicksPerSecond / 300.0))));
-		} else if (value is double || value is float) {
-			w.Write((byte)8); w.Write(Convert.ToDouble(value));
 		} else {
 			byte[] bytes = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
 			w.Write((ushort)bytes.Length);
