@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Dapper;
 using SmartGrocer;
+using SmartGrocer.Shared.Biz;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,13 +45,13 @@ namespace UpdateFromPosIbmSa.Tests {
 
 		public static void Execute(string sql, object parameters = null)
 		{
-			using (SqlConnection cn = Connect())
+			using (SqlConnection cn = Utils.NewConnection(ConnectionType.OnlineDb))
 				cn.Execute(sql, parameters);
 		}
 
 		public static List<T> Query<T>(string sql)
 		{
-			using (SqlConnection cn = Connect())
+			using (SqlConnection cn = Utils.NewConnection(ConnectionType.OnlineDb))
 				return cn.Query<T>(sql).ToList();
 		}
 
@@ -59,13 +60,8 @@ namespace UpdateFromPosIbmSa.Tests {
 		/// </summary>
 		public static List<string> Rows(string sql)
 		{
-			using (SqlConnection cn = Connect())
+			using (SqlConnection cn = Utils.NewConnection(ConnectionType.OnlineDb))
 				return cn.Query(sql).Cast<IDictionary<string, object>>().Select(r => string.Join("|", r.Values)).ToList();
-		}
-
-		private static SqlConnection Connect()
-		{
-			return new SqlConnection(ConfigurationManager.ConnectionStrings["OnlineDb"].ConnectionString);
 		}
 
 		/// <summary>
