@@ -86,6 +86,26 @@ namespace UpdateFromPosIbmSa.Tests {
 			Field<Button>(button).PerformClick();
 		}
 
+		/// <summary>
+		/// Clicks the button, then Cancel as soon as the run enables it; the click lands in the run's
+		/// next DoEvents.
+		/// </summary>
+		public void ClickThenCancel(string button, params DialogResult[] answers)
+		{
+			Button cancelButton = Field<Button>("cancelButton");
+			using (Timer cancel = new Timer { Interval = 20 })
+			{
+				cancel.Tick += (sender, e) => {
+					if (cancelButton.Enabled) {
+						cancel.Stop();
+						cancelButton.PerformClick();
+					}
+				};
+				cancel.Start();
+				Click(button, answers);
+			}
+		}
+
 		public void Dispose()
 		{
 			_timer.Dispose();

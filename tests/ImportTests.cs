@@ -80,17 +80,8 @@ namespace UpdateFromPosIbmSa.Tests {
 		{
 			FormDriver.WriteItemFile("ItemCode|ItemName", Enumerable.Range(1, 250).Select(i => i + "|ITEM").ToArray());
 			using (FormDriver driver = new FormDriver())
-			using (Timer cancel = new Timer { Interval = 20 })
 			{
-				Button cancelButton = driver.Field<Button>("cancelButton");
-				cancel.Tick += (sender, e) => {
-					if (cancelButton.Enabled) {
-						cancel.Stop();
-						cancelButton.PerformClick();
-					}
-				};
-				cancel.Start();
-				driver.Click("importItemFileButton", DialogResult.OK, DialogResult.Yes);
+				driver.ClickThenCancel("importItemFileButton", DialogResult.OK, DialogResult.Yes);
 
 				Assert.Contains(driver.Boxes, b => b.Contains("Are you sure you want to cancel?"));
 				Assert.Contains(driver.Messages, m => m.EndsWith("WARN: Import process cancelled."));

@@ -88,6 +88,21 @@ namespace UpdateFromPosIbmSa.Tests {
 		}
 
 		[Fact]
+		public void Cancel_answered_yes_stops_the_process_run()
+		{
+			FormDriver.WriteItemFile(Header, Enumerable.Range(1, 250).Select(i => i + "|ITEM|5|0|0|1|0|1|0|0|0|0|0").ToArray());
+			using (FormDriver driver = new FormDriver(DefaultItem + DefaultSupplier))
+			{
+				driver.Click("importItemFileButton", DialogResult.OK);
+				driver.ClickThenCancel("processItemFileButton", DialogResult.OK, DialogResult.Yes);
+
+				Assert.Contains(driver.Messages, m => m.EndsWith("WARN: Update cancelled."));
+				Assert.Equal(new[] { "100" }, FormDriver.Rows("SELECT COUNT(*) FROM Product WHERE Upc <> '0000999999999'"));
+				Assert.Equal(new[] { "150" }, FormDriver.Rows("SELECT COUNT(*) FROM IbmSaItem WHERE AuditTime = '1900-01-01'"));
+			}
+		}
+
+		[Fact]
 		public void Without_the_default_item_or_its_supplier_a_warning_and_nothing_processed()
 		{
 			using (FormDriver driver = ImportThenProcess(null, null, "101|SOUP|5|0|0|1.99|0|1|0|0|0|0|0"))
