@@ -1272,6 +1272,15 @@ WHERE
 			this.Close();
 		}
 
+		/// <summary>
+		/// Hiding the ControlBox during a run does not stop the window manager's close or Alt+F4,
+		/// so a close asked for by the user is refused until the run has shown it again.
+		/// </summary>
+		protected override void OnFormClosing(FormClosingEventArgs e) {
+			if (!this.ControlBox && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
+			base.OnFormClosing(e);
+		}
+
 		void cancelButton_Click(object sender, EventArgs e)
 		{
 			// Only sets the flag; the import and process loops poll it between rows.

@@ -86,22 +86,27 @@ namespace UpdateFromPosIbmSa.Tests {
 			Field<Button>(button).PerformClick();
 		}
 
-		/// <summary>
-		/// Clicks the button, then Cancel as soon as the run enables it; the click lands in the run's
-		/// next DoEvents.
-		/// </summary>
 		public void ClickThenCancel(string button, params DialogResult[] answers)
 		{
+			ClickThen(button, () => Field<Button>("cancelButton").PerformClick(), answers);
+		}
+
+		/// <summary>
+		/// Clicks the button, then does the action as soon as the run enables Cancel; the action
+		/// lands in the run's next DoEvents.
+		/// </summary>
+		public void ClickThen(string button, Action duringRun, params DialogResult[] answers)
+		{
 			Button cancelButton = Field<Button>("cancelButton");
-			using (Timer cancel = new Timer { Interval = 20 })
+			using (Timer timer = new Timer { Interval = 20 })
 			{
-				cancel.Tick += (sender, e) => {
+				timer.Tick += (sender, e) => {
 					if (cancelButton.Enabled) {
-						cancel.Stop();
-						cancelButton.PerformClick();
+						timer.Stop();
+						duringRun();
 					}
 				};
-				cancel.Start();
+				timer.Start();
 				Click(button, answers);
 			}
 		}

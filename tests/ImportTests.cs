@@ -88,5 +88,20 @@ namespace UpdateFromPosIbmSa.Tests {
 				Assert.Equal(100, Staged().Length);
 			}
 		}
+
+		[Fact]
+		public void A_close_during_the_import_is_refused_until_it_ends()
+		{
+			FormDriver.WriteItemFile("ItemCode|ItemName", Enumerable.Range(1, 250).Select(i => i + "|ITEM").ToArray());
+			using (FormDriver driver = new FormDriver())
+			{
+				driver.ClickThen("importItemFileButton", driver.Form.Close, DialogResult.OK);
+
+				Assert.False(driver.Form.IsDisposed);
+				Assert.Contains(driver.Messages, m => m.EndsWith("INFO: Records Imported: 250"));
+				driver.Form.Close();
+				Assert.True(driver.Form.IsDisposed);
+			}
+		}
 	}
 }
