@@ -196,7 +196,8 @@ namespace UpdateFromPosIbmSa {
 			this.ControlBox = false;
 			processItemFileButton.Enabled = importItemFileButton.Enabled = false;
 
-			using (SqlConnection cn = SmartGrocer.Store.Biz.Utils.NewConnection(ConnectionType.OnlineDb)) {
+			// The finally restores the controls also when a read or an insert throws.
+			using (SqlConnection cn = SmartGrocer.Store.Biz.Utils.NewConnection(ConnectionType.OnlineDb)) try {
 
 				DateTime timeBegin = System.DateTime.Now;
 				
@@ -437,6 +438,7 @@ INSERT INTO [dbo].[IbmSaItem]
 				this.AddToMessages(runTimeString,MessageType.Info);
                 this.AddToMessages("", MessageType.Info);
                 this.AddToMessages("", MessageType.Info); 
+			} finally {
 				cancelButton.Enabled = false;
 				this.ControlBox = true;
 				processItemFileButton.Enabled = importItemFileButton.Enabled = true;
@@ -1310,7 +1312,7 @@ WHERE
 				Messenger.Warn( string.Format("Supplier Id: '{1}' is not a valid supplier for the default item '{0}'. \r\n\r\nVerify Settings>Store>Default Cloning SupplierId", Settings.Shared.DefaultItem, Settings.Shared.DefaultCloningSupplierId ), this.ParentForm );
 				return;
 			
-			} else {
+			} else try {
 
 				// reset controls 
 				cancelButton.Enabled = true;
@@ -1365,6 +1367,7 @@ WHERE
 				this.AddToMessages(runTimeString,MessageType.Info);
                 this.AddToMessages("", MessageType.Info); 
                 this.AddToMessages("", MessageType.Info);
+			} finally {
 				cancelButton.Enabled = false;
 				this.ControlBox = true;
 				processItemFileButton.Enabled = importItemFileButton.Enabled = true;
