@@ -446,13 +446,13 @@ INSERT INTO [dbo].[IbmSaItem]
 		}
 
 		/// <summary>
-		/// _groupInserts and _productGroups are not reset here; _productGroups is cleared by
-		/// processItemFileButton_Click.
+		/// _productGroups is not reset here; it is cleared by processItemFileButton_Click.
 		/// </summary>
 		private void ResetBoolsAndCounters()
 		{
 			_cancel = false;
 			_continue = true;
+			_groupInserts = 0;
 
 			_productInserts = 0;
 			_productUpdates = 0;
