@@ -7,6 +7,7 @@ using System;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace SmartGrocer.Pos.Ibm {
@@ -57,13 +58,13 @@ namespace SmartGrocer.Pos.Ibm {
 
 	public static class ManagedRco {
 		private static StreamReader _reader;
-		private static string[] _fields;
+		private static PropertyInfo[] _properties;
 
 		public static void Connect()
 		{
 			if (_reader != null)
 				_reader.Dispose();
-			_fields = null;
+			_properties = null;
 			_reader = new StreamReader(new FileStream(ConfigurationManager.AppSettings["RcoItemFile"], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
 		}
 
@@ -74,7 +75,7 @@ namespace SmartGrocer.Pos.Ibm {
 
 		public static void BeginReadAllItemRecords56Byte()
 		{
-			_fields = (_reader.ReadLine() ?? "").Split('|');
+			_properties = (_reader.ReadLine() ?? "").Split('|').Select(field => typeof(ItemRecord).GetProperty(field.Trim())).ToArray();
 		}
 
 		/// <summary>
@@ -101,8 +102,8 @@ namespace SmartGrocer.Pos.Ibm {
 
 			ItemRecord record = new ItemRecord();
 			string[] values = line.Split('|');
-			for (int i = 0; i < _fields.Length && i < values.Length; i++) {
-				PropertyInfo property = typeof(ItemRecord).GetProperty(_fields[i].Trim());
+			for (int i = 0; i < _properties.Length && i < values.Length; i++) {
+				PropertyInfo property = _properties[i];
 				string text = values[i].Trim();
 				property.SetValue(record, property.PropertyType == typeof(bool) ? (object)(text == "1")
 					: Convert.ChangeType(text, property.PropertyType, CultureInfo.InvariantCulture));
