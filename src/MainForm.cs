@@ -481,7 +481,7 @@ INSERT INTO [dbo].[IbmSaItem]
 			
 			// The user 8 record is still stamped as processed, so the broader later passes do not
 			// pick it up again.
-			if (itemCode == MainForm._ibmUser8Record) {
+			if (itemCode == _ibmUser8Record) {
 
 				this.AddToMessages(string.Format("Skipping Ibm User 8 Record '{0}'", StringUtils.FormatUpc(_ibmUser8Record)), MessageType.Info);
                 UpdateAuditTime(row["ItemCode"].ToString(), cn);
@@ -1483,7 +1483,7 @@ WHERE
 		/// NOF means the UPC is not in Product (yet). Existing products map 6 or 7 to Coupon, 1 to
 		/// Deposit, anything else to Other.
 		/// </summary>
-		private MainForm.ProductType GetProductTypeByItemCode(string upc, DataAccessAdapter adapter)
+		private ProductType GetProductTypeByItemCode(string upc, DataAccessAdapter adapter)
 		{
 			ProductType prodType = ProductType.Other;
 
@@ -1503,7 +1503,7 @@ WHERE
 			return prodType;
 		}
 
-		private MainForm.ProductType GetProductTypeByItemTypeString(string itemType)
+		private ProductType GetProductTypeByItemTypeString(string itemType)
 		{
 			ProductType prodType;
 
@@ -1537,7 +1537,7 @@ WHERE
 				cpnAssigned = "01";
 				
 				if( cpnLimit.Length != 2 || cpnLimit == "00") 
-					this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MainForm.MessageType.Warn);
+					this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MessageType.Warn);
 				else
 					cpnAssigned = cpnLimit;
 				
@@ -1555,19 +1555,19 @@ WHERE
 					} else { // Valid but contains a zero.
 						 
 						if( cpnLimit == "00" ) { // Invalid case: '00'
-							this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MainForm.MessageType.Warn);
+							this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MessageType.Warn);
 						
 						} else if( cpnLimit.Substring(0,1) == "0" ) {// '01' - '09'
-							this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MainForm.MessageType.Warn);
+							this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MessageType.Warn);
 							cpnAssigned = string.Format("9{0}", cpnLimit.Substring(1,1));
 						
 						} else if( cpnLimit.Substring(1,1) == "0" ) { // '10' - '90'
-							this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MainForm.MessageType.Warn);
+							this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MessageType.Warn);
 							cpnAssigned = string.Format("{0}1", cpnLimit.Substring(0,1));
 						}
 					}
 				} else {
-					this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MainForm.MessageType.Warn);
+					this.AddToMessages(string.Format("Overriding invalid coupon limit.  PriceType: {1}, Upc: {0}", StringUtils.FormatUpc(upc), priceType), MessageType.Warn);
 				}
 				
 				LogManager.Debug("Coupon '{0}' (REG CPN LIMIT) \"{1}\" ProductPrice | IBM Limit: {2}, assigned: {3}", StringUtils.FormatUpc(upc), priceType, cpnLimit, cpnAssigned);
