@@ -220,17 +220,17 @@ namespace UpdateFromPosIbmSa {
 					}
 
 					// place these in var's so we can easily debug var's
-					long test = 0;
+					long itemCodeValue = 0;
 					// Records whose code is not numeric are counted as errors. Records whose code
 					// parses to zero are dropped silently and are not counted at all.
-					bool itemIsNumber = Int64.TryParse(itemRecord.ItemCode, out test);
+					bool itemIsNumber = Int64.TryParse(itemRecord.ItemCode, out itemCodeValue);
 					
 					if (!itemIsNumber) {
 						AddToMessages(string.Format("Skipping invalid item code '{0}'", itemRecord.ItemCode),MessageType.Warn);
 						itemErrorCount++;
 					} else
 					{
-						if (test == 0)
+						if (itemCodeValue == 0)
 						{
 							continue; //goes to next
 						}
@@ -745,25 +745,25 @@ INSERT INTO [dbo].[IbmSaItem]
 				
 			} else {
 				//retrieve linked item price
-				ProductPriceEntity productPriceEntity2 = new ProductPriceEntity( priceType, Settings.Shared.StoreNumber, linkedPriceKey);
-				adapter.FetchEntity(productPriceEntity2);
+				ProductPriceEntity linkedPriceEntity = new ProductPriceEntity( priceType, Settings.Shared.StoreNumber, linkedPriceKey);
+				adapter.FetchEntity(linkedPriceEntity);
 				
 				// When the key has no price row, the entity keeps whatever it was fetched with
 				// (blank for a new one). Only a warning is logged, and the entity is still saved
 				// with the product.
-				if (!productPriceEntity2.IsNew) {
-					productPriceEntity.Price = productPriceEntity2.Price;
-					productPriceEntity.DealPrice = productPriceEntity2.DealPrice;
-					productPriceEntity.PriceMethod = productPriceEntity2.PriceMethod;
-					productPriceEntity.MultiPriceGroup = productPriceEntity2.MultiPriceGroup;
+				if (!linkedPriceEntity.IsNew) {
+					productPriceEntity.Price = linkedPriceEntity.Price;
+					productPriceEntity.DealPrice = linkedPriceEntity.DealPrice;
+					productPriceEntity.PriceMethod = linkedPriceEntity.PriceMethod;
+					productPriceEntity.MultiPriceGroup = linkedPriceEntity.MultiPriceGroup;
 
 					if (prodType == ProductType.Coupon)
 						productPriceEntity.DealQty = this.GetCouponLimit(row["ItemCode"].ToString(), priceType, string.Format("{0:00}", row["SaleQuantity"]), BooleanUtils.IfNull(row["UserFlag3_Indicate1Ax02"], false));
 					else {
 					
 						productPriceEntity.DealQty = 1;
-						if (productPriceEntity2.DealQty > 0)
-							productPriceEntity.DealQty = productPriceEntity2.DealQty;
+						if (linkedPriceEntity.DealQty > 0)
+							productPriceEntity.DealQty = linkedPriceEntity.DealQty;
 					}
 				} else {
 					AddToMessages(string.Format("Alias Upc {0} '{1}' ProductPrice record missing on Item {2}", 
