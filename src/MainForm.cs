@@ -412,7 +412,7 @@ INSERT INTO [dbo].[IbmSaItem]
 		   ,@WicCvbItem
 		   ,@AuditTime)";
 						
-						var result = cn.Execute(insertQuery, itemToInsert);
+						cn.Execute(insertQuery, itemToInsert);
 				
 						itemImportCount++;
 						
